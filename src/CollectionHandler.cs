@@ -35,3 +35,24 @@ public static class CollectionHandler
         return factory(source);
     }
 }
+
+/// <summary>
+/// Hands each member on to the source collection, casting items to T.
+/// </summary>
+internal sealed class CollectionHandler<T> : ICollectionHandler
+{
+    private readonly ICollection<T> _source;
+
+    public CollectionHandler(ICollection<T> source)
+    {
+        _source = source;
+    }
+
+    public int Count => _source.Count;
+    public bool IsReadOnly => _source.IsReadOnly;
+    public void Clear() => _source.Clear();
+    public void Add(object item) => _source.Add((T)item);
+    public bool Remove(object item) => _source.Remove((T)item);
+    public bool Contains(object item) => _source.Contains((T)item);
+    public void CopyTo(Array array, int index) => _source.CopyTo((T[])array, index);
+}

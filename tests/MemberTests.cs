@@ -1,0 +1,56 @@
+using System.Reflection;
+
+namespace ElviLor.Enc.Net.Tests;
+
+public class MemberTests
+{
+    [Fact]
+    public void CollectionHandlerWrapsListAndSet()
+    {
+        var list = new List<int> { 1 };
+        var handler = CollectionHandler.Create(list, typeof(int))!;
+        handler.Add(2);
+        Assert.Equal(new[] { 1, 2 }, list);
+        Assert.True(handler.Contains(2));
+        Assert.True(handler.Remove(1));
+        var copy = new int[2];
+        handler.CopyTo(copy, 1);
+        Assert.Equal(new[] { 0, 2 }, copy);
+        Assert.False(handler.IsReadOnly);
+
+        var set = new HashSet<string>();
+        var setHandler = CollectionHandler.Create(set, typeof(string))!;
+        setHandler.Add("a");
+        setHandler.Add("a");
+        Assert.Equal(1, setHandler.Count);
+        setHandler.Clear();
+        Assert.Empty(set);
+    }
+
+    public interface IBase { int Id { get; } }
+    public interface IChild : IBase { string Name { get; } }
+
+    public class Target
+    {
+        public int Count { get; set; }
+        public string Text = "x";
+    }
+
+    [Fact]
+    public void MemberExtensionsReadAndWrite()
+    {
+        var names = typeof(IChild).GetPropertyMembers(BindingFlags.Instance | BindingFlags.Public).Select(m => m.Name);
+        Assert.Equal(new[] { "Name", "Id" }, names);
+
+        var target = new Target();
+        MemberInfo count = typeof(Target).GetProperty("Count")!;
+        MemberInfo text = typeof(Target).GetField("Text")!;
+        count.SetValue(target, "5");
+        text.SetValue(target, 7);
+        Assert.Equal(5, target.Count);
+        Assert.Equal(5, count.GetValue(target));
+        Assert.Equal("7", text.GetValue(target));
+        Assert.Equal(typeof(int), count.GetActualType());
+        Assert.Equal(typeof(string), text.GetActualType());
+    }
+}
