@@ -19,6 +19,9 @@ var numbers = new List<int> { 1, 2 };
 CollectionHandler.Create(numbers, typeof(int))!.Add(3);
 Console.WriteLine($"List after Add through the handler: {string.Join(", ", numbers)}");
 
+foreach (var member in typeof(Header).GetMemberSet())
+    Console.WriteLine($"Member {member.Name}: {member.Type.Name}, writable {member.CanWrite}");
+
 /// <summary>The caller's own Bound attribute; BinaryUtil matches it by name.</summary>
 [AttributeUsage(AttributeTargets.Property)]
 sealed class BoundAttribute(int size) : Attribute
@@ -32,7 +35,7 @@ class Header
     public int Length = 24;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 6)]
     public string Name = "";
-    public short[] Values = new short[3];
+    public readonly short[] Values = new short[3];
     [Bound(2)]
     public List<short> Extra { get; set; } = new();
 }

@@ -47,21 +47,22 @@ public sealed class Member
     }
 
     /// <summary>
-    /// Fields are not handled here and throw NotSupportedException, even though the set includes
-    /// them.
+    /// A field is writable unless it is readonly.
     /// </summary>
     public bool CanWrite => _member.MemberType switch
     {
         MemberTypes.Property => ((PropertyInfo)_member).CanWrite,
+        MemberTypes.Field => !((FieldInfo)_member).IsInitOnly,
         _ => throw new NotSupportedException(_member.MemberType.ToString())
     };
 
     /// <summary>
-    /// Same rule as CanWrite: a field member throws rather than reporting readable.
+    /// A field is always readable.
     /// </summary>
     public bool CanRead => _member.MemberType switch
     {
         MemberTypes.Property => ((PropertyInfo)_member).CanRead,
+        MemberTypes.Field => true,
         _ => throw new NotSupportedException(_member.MemberType.ToString())
     };
 }

@@ -44,6 +44,14 @@ public static class MemberExtensions
         return members;
     }
 
+    /// <summary>
+    /// Gets the public instance fields and properties of the type, sorted by name.
+    /// </summary>
+    public static MemberSet GetMemberSet(this Type type)
+    {
+        return new MemberSet(type);
+    }
+
     public static void SetValue(this MemberInfo member, object obj, object value)
     {
         // Members other than properties or fields are silently ignored.

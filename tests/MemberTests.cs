@@ -53,4 +53,28 @@ public class MemberTests
         Assert.Equal(typeof(int), count.GetActualType());
         Assert.Equal(typeof(string), text.GetActualType());
     }
+
+    public class Record
+    {
+        public int Field;
+        public readonly long Fixed = 1;
+        public string Name { get; } = "";
+        [Obsolete("old")]
+        public double Value { get; set; }
+    }
+
+    [Fact]
+    public void MemberSetListsMembersByName()
+    {
+        var members = typeof(Record).GetMemberSet();
+
+        Assert.Equal(new[] { "Field", "Fixed", "Name", "Value" }, members.Select(m => m.Name));
+        Assert.Equal(new[] { typeof(int), typeof(long), typeof(string), typeof(double) }, members.Select(m => m.Type));
+        Assert.Equal(new[] { true, true, true, true }, members.Select(m => m.CanRead));
+        Assert.Equal(new[] { true, false, false, true }, members.Select(m => m.CanWrite));
+        Assert.True(members[3].IsDefined(typeof(ObsoleteAttribute)));
+        Assert.False(members[2].IsDefined(typeof(ObsoleteAttribute)));
+        Assert.Equal("old", ((ObsoleteAttribute)members[3].GetAttribute(typeof(ObsoleteAttribute), false)!).Message);
+        Assert.Null(members[0].GetAttribute(typeof(ObsoleteAttribute), false));
+    }
 }
