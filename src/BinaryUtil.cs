@@ -203,7 +203,7 @@ public static class BinaryUtil
     /// <returns>シリアライズ可能なプリミティブ型の場合true</returns>
     internal static bool IsSerializablePrimitive(Type? type)
     {
-        return type != null && type.IsPrimitive;
+        return type != null && (type.IsPrimitive || type == typeof(DateTime) || type == typeof(decimal));
     }
 
     /// <summary>
@@ -1391,19 +1391,18 @@ public static class BinaryUtil
     /// <returns>調整されたバイト配列</returns>
     public static byte[] Ordering(this IByteSequence sequence, int offset, int unit, bool isLittleEndian)
     {
-        // Without a swap the bytes from offset onward are still copied into a fresh array of the
-        // full sequence length.
+        // Without a swap the bytes from offset onward are still copied into a fresh array.
         if (isLittleEndian || unit <= 1 || sequence.Length <= 1)
         {
-            byte[] lbuf0 = new byte[sequence.Length];
-            sequence.Slice(offset, sequence.Length).CopyTo(lbuf0);
+            byte[] lbuf0 = new byte[sequence.Length - offset];
+            sequence.Slice(offset, sequence.Length - offset).CopyTo(lbuf0);
             return lbuf0;
         }
 
-        byte[] lbuf = new byte[sequence.Length];
-        sequence.Slice(offset, sequence.Length).CopyTo(lbuf);
-        // The copy already starts at offset, yet offset is applied again when reversing inside it.
-        lbuf.AsSpan().Ordering(offset, unit);
+        byte[] lbuf = new byte[sequence.Length - offset];
+        sequence.Slice(offset, sequence.Length - offset).CopyTo(lbuf);
+        // The copy starts where the value starts, so the span is ordered from 0.
+        lbuf.AsSpan().Ordering(0, unit);
         
         return lbuf;
     }

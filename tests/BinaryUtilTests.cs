@@ -16,6 +16,16 @@ public class BinaryUtilTests
         Assert.Equal((0, 1), BinaryUtil.GetAlign(typeof(byte), 3, 8, true));
     }
 
+    private class WithDate { public int A; public DateTime D; }
+    private class WithDecimal { public decimal M; }
+
+    [Fact]
+    public void DateTimeAndDecimalAreFixedSizeScalars()
+    {
+        Assert.Equal(16, BinaryUtil.SizeOf(typeof(WithDate)));
+        Assert.Equal(16, BinaryUtil.SizeOf(typeof(WithDecimal)));
+    }
+
     [Fact]
     public void WritesToBufferWriter()
     {
@@ -72,10 +82,14 @@ public class BinaryUtilTests
         Assert.Equal(new byte[] { 8, 7, 6, 5, 4, 3, 2, 1 }, memory.Ordering(0, 8, false));
         Assert.Equal(new byte[] { 3, 2, 1, 6, 5, 4, 8, 7 }, memory.Ordering(0, 3, false));
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, memory.Ordering(0, 2, true));
+        Memory<byte> six = new byte[] { 1, 2, 3, 4, 5, 6 };
+        Assert.Equal(new byte[] { 4, 3, 6, 5 }, six.Ordering(2, 2, false));
+        Assert.Equal(new byte[] { 3, 4, 5, 6 }, six.Ordering(2, 2, true));
 
         var sequence = Segment.Of(new byte[] { 1, 2 }, new byte[] { 3, 4, 5, 6, 7, 8 });
         Assert.Equal(new byte[] { 4, 3, 2, 1, 8, 7, 6, 5 }, sequence.Ordering(0, 4, false));
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, sequence.Ordering(0, 4, true));
+        Assert.Equal(new byte[] { 4, 3, 6, 5, 8, 7 }, sequence.Ordering(2, 2, false));
     }
 
     [Fact]
