@@ -781,18 +781,20 @@ public static class BinaryUtil
     /// <summary>
     /// 型のサイズを計算
     /// </summary>
+    /// <param name="type">インスタンスが無い場合にサイズを計算する型</param>
     /// <param name="source">サイズを計算するオブジェクト</param>
     /// <param name="align">アライメントサイズ</param>
     /// <param name="isDefaultAlign">デフォルトアライメントを使用する場合true</param>
     /// <param name="size">計算結果格納用パラメータ</param>
-    private static void SizeOfForType(object? source, int align, bool isDefaultAlign, ref int size)
+    private static void SizeOfForType(Type? type, object? source, int align, bool isDefaultAlign, ref int size)
     {
-        if (source == null)
+        // Without an instance the type is sized from its members; an array or string has no
+        // size without one.
+        type = source?.GetType() ?? type;
+        if (type == null || (source == null && (type.IsArray || type == typeof(string))))
         {
             return;
         }
-
-        var type = source.GetType();
 
         // プリミティブ型の処理
         if (IsSerializablePrimitive(type) || type.IsEnum)
@@ -815,7 +817,7 @@ public static class BinaryUtil
 
             foreach (int[] ind in Indices(array))
             {
-                SizeOfForType(array.GetValue(ind), align, isDefaultAlign, ref size);
+                SizeOfForType(null, array.GetValue(ind), align, isDefaultAlign, ref size);
             }
             return;
         }
@@ -853,7 +855,8 @@ public static class BinaryUtil
             }
             else
             {
-                var memberValue = member?.GetValue(source);
+                // Without an instance a member is sized from a default instance of its type.
+                var memberValue = source == null ? InstanceOf(member.GetActualType()) : member?.GetValue(source);
                 SizeOf(memberValue, align, isDefaultAlign, ref size);
             }
         }
@@ -914,7 +917,7 @@ public static class BinaryUtil
             }
             else
             {
-                SizeOfForType(instance, align, true, ref size);
+                SizeOfForType(type, instance, align, true, ref size);
             }
             // When no alignment was given, the cached size is also rounded to the type's natural
             // alignment.

@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace ElviLor.Enc.Net.Tests;
@@ -14,6 +15,18 @@ public class BinaryUtilTests
         Assert.Equal(32, BinaryUtil.SizeOfForInstance(new Sample { A = new short[5] }, 0));
         Assert.Equal((2, 4), BinaryUtil.GetAlign(typeof(int), 6, 8));
         Assert.Equal((0, 1), BinaryUtil.GetAlign(typeof(byte), 3, 8, true));
+        // No parameterless constructor: int 4, string 6, Bound(4) short 8, pad 2.
+        Assert.Equal(20, BinaryUtil.SizeOf(typeof(WithoutDefault)));
+    }
+
+    private class WithoutDefault
+    {
+        public WithoutDefault(int value) => I = value;
+        public int I;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 6)]
+        public string S = "";
+        [Bound(4)]
+        public List<short> L { get; set; } = new();
     }
 
     private class WithDate { public int A; public DateTime D; }
