@@ -217,8 +217,8 @@ public static class BinaryUtil
     {
         // Rounds offset up to the next multiple of align using two's complement; align must be a
         // power of two or the mask is meaningless. Example: offset 5, align 4 gives -5 & 3 = 3, so
-        // the next field starts at 8. Offset already aligned gives 0.
-        return -offset & (align - 1);
+        // the next field starts at 8. Offset already aligned, or align 0 (none), gives 0.
+        return align == 0 ? 0 : -offset & (align - 1);
     }
 
 

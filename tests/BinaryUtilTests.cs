@@ -17,7 +17,12 @@ public class BinaryUtilTests
         Assert.Equal((0, 1), BinaryUtil.GetAlign(typeof(byte), 3, 8, true));
         // No parameterless constructor: int 4, string 6, Bound(4) short 8, pad 2.
         Assert.Equal(20, BinaryUtil.SizeOf(typeof(WithoutDefault)));
+        // A member with no alignment of its own adds no padding and keeps the size so far.
+        Assert.Equal(4, BinaryUtil.SizeOf(typeof(WithEmpty)));
     }
+
+    private class Empty { }
+    private class WithEmpty { public int A; public Empty E = new(); }
 
     private class WithoutDefault
     {
