@@ -732,9 +732,10 @@ public static class BinaryUtil
         {
             if (CheckMarshalAs(member, align, isDefaultAlign, ref marshalTypeSize))
             {
-                // A MarshalAs fixed-size member aligns to the smaller of its total size and the
-                // struct alignment, matching the scalar rule in GetAlign.
-                var memberPadding = ComputePadding(size, Math.Min(marshalTypeSize, align));
+                // A MarshalAs fixed-size member aligns to the largest power of two not above the
+                // smaller of its total size and the struct alignment, matching the scalar rule in
+                // GetAlign.
+                var memberPadding = ComputePadding(size, 1 << BitOperations.Log2((uint)Math.Min(marshalTypeSize, align)));
                 size += memberPadding + marshalTypeSize;
                 continue;
             }
@@ -844,7 +845,7 @@ public static class BinaryUtil
         {
             if (CheckMarshalAs(member, align, isDefaultAlign, ref marshalTypeSize))
             {
-                var memberPadding = ComputePadding(size, Math.Min(marshalTypeSize, align));
+                var memberPadding = ComputePadding(size, 1 << BitOperations.Log2((uint)Math.Min(marshalTypeSize, align)));
                 size += memberPadding + marshalTypeSize;
                 continue;
             }

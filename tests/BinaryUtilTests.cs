@@ -19,6 +19,17 @@ public class BinaryUtilTests
         Assert.Equal(20, BinaryUtil.SizeOf(typeof(WithoutDefault)));
         // A member with no alignment of its own adds no padding and keeps the size so far.
         Assert.Equal(4, BinaryUtil.SizeOf(typeof(WithEmpty)));
+        // byte 1, pad 1 (a 3-byte field aligns to 2), string 3, byte 1, short 2.
+        Assert.Equal(8, BinaryUtil.SizeOf(typeof(OddFixedString)));
+    }
+
+    private class OddFixedString
+    {
+        public byte B;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 3)]
+        public string S = "";
+        public byte C;
+        public short D;
     }
 
     private class Empty { }
