@@ -1140,7 +1140,7 @@ public static class BinaryUtil
             Enum => WriteEnumBytes(span, value),
             byte byteValue => WriteSimpleValue(span, byteValue),
             sbyte sbyteValue => WriteSimpleValue(span, unchecked((byte)sbyteValue)),
-            char charValue => WriteSimpleValue(span, Convert.ToByte(charValue)),
+            char charValue => WritePrimitiveBytes(span, charValue),
             bool boolValue => WriteSimpleValue(span, (byte)(boolValue ? 1 : 0)),
             short shortValue => WritePrimitiveBytes(span, shortValue),
             ushort ushortValue => WritePrimitiveBytes(span, ushortValue),
@@ -1200,7 +1200,7 @@ public static class BinaryUtil
         {
             TypeCode.Byte => WriteSimpleValue(span, (byte)source),
             TypeCode.SByte => WriteSimpleValue(span, unchecked((byte)(sbyte)source)),
-            TypeCode.Char => WriteSimpleValue(span, Convert.ToByte((char)source)),
+            TypeCode.Char => WritePrimitiveBytes(span, (char)source),
             TypeCode.Boolean => WriteSimpleValue(span, (byte)((bool)source ? 1 : 0)),
             TypeCode.Int16 => WritePrimitiveBytes(span, (short)source),
             TypeCode.UInt16 => WritePrimitiveBytes(span, (ushort)source),

@@ -67,8 +67,10 @@ public class BinaryUtilTests
         BinaryUtil.WriteArray(writer, new short[] { 1, 2 }, typeof(short), false);
         BinaryUtil.WriteArray(writer, new short[] { 3 }, typeof(short), true);
         BinaryUtil.FillZeros(writer, 3);
+        BinaryUtil.WriteBytes(writer, 'A', true);
+        BinaryUtil.WriteBytes(writer, '\u0102', false);
 
-        Assert.Equal(new byte[] { 4, 3, 2, 1, 1, 2, 0, 0, 1, 2, 3, 4, 0x41, 0x42, 0, 0, 0, 1, 0, 2, 3, 0, 0, 0, 0 },
+        Assert.Equal(new byte[] { 4, 3, 2, 1, 1, 2, 0, 0, 1, 2, 3, 4, 0x41, 0x42, 0, 0, 0, 1, 0, 2, 3, 0, 0, 0, 0, 0x41, 0, 1, 2 },
             writer.WrittenSpan.ToArray());
     }
 
