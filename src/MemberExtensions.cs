@@ -60,12 +60,22 @@ public static class MemberExtensions
             case PropertyInfo propertyInfo:
                 // Convert.ChangeType needs IConvertible for conversion; for example the string "5"
                 // becomes the int 5, and a null value stays null only for reference types.
-                propertyInfo.SetValue(obj, Convert.ChangeType(value, propertyInfo.PropertyType));
+                propertyInfo.SetValue(obj, ChangeType(value, propertyInfo.PropertyType));
                 break;
             case FieldInfo fieldInfo:
-                fieldInfo.SetValue(obj, Convert.ChangeType(value, fieldInfo.FieldType));
+                fieldInfo.SetValue(obj, ChangeType(value, fieldInfo.FieldType));
                 break;
         }
+    }
+
+    private static object? ChangeType(object value, Type type)
+    {
+        // Convert.ChangeType handles neither, so a nullable type takes its underlying type and an
+        // enum is made from its underlying integral value.
+        type = Nullable.GetUnderlyingType(type) ?? type;
+        return type.IsEnum
+            ? Enum.ToObject(type, Convert.ChangeType(value, Enum.GetUnderlyingType(type)))
+            : Convert.ChangeType(value, type);
     }
 
     public static object? GetValue(this MemberInfo member, object source)

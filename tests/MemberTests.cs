@@ -34,6 +34,8 @@ public class MemberTests
     {
         public int Count { get; set; }
         public string Text = "x";
+        public int? Maybe { get; set; }
+        public DayOfWeek Day;
     }
 
     [Fact]
@@ -47,9 +49,13 @@ public class MemberTests
         MemberInfo text = typeof(Target).GetField("Text")!;
         count.SetValue(target, "5");
         text.SetValue(target, 7);
+        ((MemberInfo)typeof(Target).GetProperty("Maybe")!).SetValue(target, "3");
+        ((MemberInfo)typeof(Target).GetField("Day")!).SetValue(target, 2);
         Assert.Equal(5, target.Count);
         Assert.Equal(5, count.GetValue(target));
         Assert.Equal("7", text.GetValue(target));
+        Assert.Equal(3, target.Maybe);
+        Assert.Equal(DayOfWeek.Tuesday, target.Day);
         Assert.Equal(typeof(int), count.GetActualType());
         Assert.Equal(typeof(string), text.GetActualType());
     }
