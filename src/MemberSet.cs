@@ -4,8 +4,8 @@ using System.Reflection;
 namespace ElviLor.Enc.Net;
 
 /// <summary>
-/// Members are public instance fields and properties, sorted by name with ordinal-insensitive
-/// default string comparison, so indexes stay stable for a given type.
+/// Members are public instance fields and properties, sorted by name with case-insensitive
+/// ordinal comparison, so indexes stay stable for a given type under any culture.
 /// </summary>
 [DebuggerDisplay("Count = {Count}")]
 public sealed class MemberSet : IReadOnlyList<Member>
@@ -16,7 +16,7 @@ public sealed class MemberSet : IReadOnlyList<Member>
     {
         // Uses the shared cache, so repeated sets for one type reuse the same reflected members.
         _members = type.GetPropertyMembers(BindingFlags.Instance | BindingFlags.Public)
-            .OrderBy(x => x.Name).Select(member => new Member(member)).ToArray();
+            .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase).Select(member => new Member(member)).ToArray();
     }
 
     public IEnumerator<Member> GetEnumerator()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 
 namespace ElviLor.Enc.Net.Tests;
@@ -82,5 +83,19 @@ public class MemberTests
         Assert.False(members[2].IsDefined(typeof(ObsoleteAttribute)));
         Assert.Equal("old", ((ObsoleteAttribute)members[3].GetAttribute(typeof(ObsoleteAttribute), false)!).Message);
         Assert.Null(members[0].GetAttribute(typeof(ObsoleteAttribute), false));
+
+        // Danish collation sorts "Aa" after "Z"; the member order must not follow the culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("da-DK");
+        try
+        {
+            Assert.Equal(new[] { "Aaron", "Zed" }, typeof(Names).GetMemberSet().Select(m => m.Name));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
+
+    public class Names { public int Zed; public int Aaron; }
 }
