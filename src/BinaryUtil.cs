@@ -1012,7 +1012,7 @@ public static class BinaryUtil
     /// </summary>
     internal static int WriteString(IBufferWriter<byte> writer, string? str, Encoding encoding, int? sizeConst = null)
     {
-        int byteCount = encoding.GetByteCount(str);
+        int byteCount = encoding.GetByteCount(str.AsSpan());
         // With sizeConst the field takes exactly that many bytes whatever the text length; without
         // it the field is as long as the encoded text, with no terminator.
         int bytesToWrite = sizeConst ?? byteCount;
@@ -1029,7 +1029,7 @@ public static class BinaryUtil
     /// </summary>
     internal static int WriteString(IByteBuffer buffer, string? str, Encoding encoding, int? sizeConst = null)
     {
-        int byteCount = encoding.GetByteCount(str);
+        int byteCount = encoding.GetByteCount(str.AsSpan());
         int bytesToWrite = sizeConst ?? byteCount;
         
         Span<byte> span = buffer.Array.AsSpan(buffer.WriterIndex, bytesToWrite);
@@ -1225,14 +1225,14 @@ public static class BinaryUtil
     /// </summary>
     private static void WriteStringInternal(string? str, Span<byte> destination, Encoding encoding, int? sizeConst = null)
     {
-        int byteCount = encoding.GetByteCount(str);
+        int byteCount = encoding.GetByteCount(str.AsSpan());
         
         // With a fixed size that differs from the encoded length, the text is encoded and the rest
-        // of the destination is zero-filled. The destination length equals sizeConst, so when the
-        // text is longer than sizeConst the encoder throws because it does not fit.
+        // of the destination is zero-filled. Text longer than sizeConst is cut to the whole
+        // characters that fit in it.
         if (sizeConst != null && byteCount != sizeConst)
         {
-            int bytesWritten = encoding.GetBytes(str.AsSpan(), destination);
+            encoding.GetEncoder().Convert(str.AsSpan(), destination[..sizeConst.Value], true, out _, out int bytesWritten, out _);
             if (bytesWritten < sizeConst)
             {
                 destination.Slice(bytesWritten, destination.Length - bytesWritten).Fill(0);

@@ -160,7 +160,7 @@ public class BinaryUtilTests
         buffer.Array[7] = 1;
         Assert.True(BinaryUtil.IsAllZeros(buffer, 4, 8));
 
-        Assert.Throws<ArgumentException>(() => BinaryUtil.WriteString(buffer, "TOO LONG", Encoding.ASCII, 4));
-        Assert.Equal(0, buffer.WriterIndex);
+        Assert.Equal(4, BinaryUtil.WriteString(buffer, "TOO LONG", Encoding.ASCII, 4));
+        Assert.Equal("TOO "u8.ToArray(), buffer.Array.Take(4));
     }
 }
