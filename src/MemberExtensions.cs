@@ -70,8 +70,8 @@ public static class MemberExtensions
 
     private static object? ChangeType(object value, Type type)
     {
-        // Convert.ChangeType handles neither, so a nullable type takes its underlying type and an
-        // enum is made from its underlying integral value.
+        // Convert.ChangeType converts to neither a nullable type nor an enum, so a nullable type
+        // takes its underlying type and an enum is made from its underlying integral value.
         type = Nullable.GetUnderlyingType(type) ?? type;
         return type.IsEnum
             ? Enum.ToObject(type, Convert.ChangeType(value, Enum.GetUnderlyingType(type)))
