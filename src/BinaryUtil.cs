@@ -949,7 +949,7 @@ public static class BinaryUtil
 
     #endregion Binary Read/Write Operations
 
-    #region BufferWriter Support Methods (New)
+    #region BufferWriter Support Methods
 
     /// <summary>
     /// BufferWriterを使用した単一オブジェクトの書き込み
@@ -1122,9 +1122,9 @@ public static class BinaryUtil
         return totalSize;
     }
 
-    #endregion BufferWriter Support Methods (New)
+    #endregion BufferWriter Support Methods
 
-    #region Span-based Implementation Methods (Refactored)
+    #region Span-based Implementation Methods
 
     /// <summary>
     /// オブジェクトをバイト配列に書き込み
@@ -1216,9 +1216,9 @@ public static class BinaryUtil
         };
     }
 
-    #endregion Span-based Implementation Methods (Refactored)
+    #endregion Span-based Implementation Methods
 
-    #region Previously Added Helper Methods
+    #region Helper Methods
 
     /// <summary>
     /// 文字列書き込みの内部実装
@@ -1288,9 +1288,9 @@ public static class BinaryUtil
         }
     }
 
-    #endregion Previously Added Helper Methods
+    #endregion Helper Methods
 
-    #region Enhanced Endianness Processing
+    #region Endianness Processing
 
     /// <summary>
     /// 2バイト単位でバイトオーダーを反転（エンディアン変換用ヘルパー）
@@ -1380,7 +1380,7 @@ public static class BinaryUtil
         }
     }
 
-    #endregion Enhanced Endianness Processing
+    #endregion Endianness Processing
 
     #region Byte Order and Memory Utilities
 
