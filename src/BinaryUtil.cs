@@ -31,7 +31,7 @@ public static class BinaryUtil
     /// MarshalAs属性情報のキャッシュ
     /// リフレクションベースの属性情報を高速化
     /// </summary>
-    private static readonly ConcurrentDictionary<object, BinaryUtil.MarshalAsInfo> MarshalAsCache = new();
+    private static readonly ConcurrentDictionary<object, MarshalAsInfo> MarshalAsCache = new();
 
     /// <summary>
     /// フィールドサイズのキャッシュ
@@ -470,12 +470,12 @@ public static class BinaryUtil
     /// <returns>要素数</returns>
     public static int GetRuntimeCollectionCount(IEnumerable enumerable)
     {
-        return (enumerable switch
+        return enumerable switch
         {
             ICollection collection => collection.Count,
             ICollection<object> typedCollection => typedCollection.Count,
-            _ => enumerable.Cast<Object>().Count(),
-        });
+            _ => enumerable.Cast<object>().Count(),
+        };
     }
 
     /// <summary>
@@ -515,8 +515,7 @@ public static class BinaryUtil
     {
         if (source == null)
         {
-            ArgumentNullException e = new ArgumentNullException(nameof(source));
-            throw e;
+            throw new ArgumentNullException(nameof(source));
         }
 
         // Results are cached only when SizeConst is positive, so members without MarshalAs are
@@ -536,7 +535,7 @@ public static class BinaryUtil
                 return false;
             }
 
-            marshalInfo = new BinaryUtil.MarshalAsInfo(sizeConst, fieldType);
+            marshalInfo = new MarshalAsInfo(sizeConst, fieldType);
             MarshalAsCache.TryAdd(source, marshalInfo);
         }
 
@@ -746,7 +745,7 @@ public static class BinaryUtil
             }
             else
             {
-                var memberValue = member?.GetValue(source);
+                var memberValue = member.GetValue(source);
                 SizeOf(memberValue, align, isDefaultAlign, ref size);
             }
         }
@@ -857,7 +856,7 @@ public static class BinaryUtil
             else
             {
                 // Without an instance a member is sized from a default instance of its type.
-                var memberValue = source == null ? InstanceOf(member.GetActualType()) : member?.GetValue(source);
+                var memberValue = source == null ? InstanceOf(member.GetActualType()) : member.GetValue(source);
                 SizeOf(memberValue, align, isDefaultAlign, ref size);
             }
         }

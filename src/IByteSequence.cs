@@ -1,6 +1,3 @@
-using System.Buffers;
-using System.Collections.Concurrent;
-
 namespace ElviLor.Enc.Net;
 
 /// <summary>

@@ -14,10 +14,8 @@ public static class MemberExtensions
         // they are gathered explicitly.
         if (type.IsInterface)
         {
-            var propertyInfos = new[] { type }.Concat(type.GetInterfaces())
+            return new[] { type }.Concat(type.GetInterfaces())
                 .SelectMany(i => i.GetProperties(flags));
-
-            return propertyInfos;
         }
         return type.GetProperties(flags);
     }
@@ -84,7 +82,7 @@ public static class MemberExtensions
         {
             PropertyInfo propertyInfo => GetPropertyValue(propertyInfo, source),
             FieldInfo fieldInfo => fieldInfo.GetValue(source),
-            _ => throw new Exception($"Property must be of type FieldInfo or PropertyInfo"),
+            _ => throw new Exception("Property must be of type FieldInfo or PropertyInfo"),
         };
     }
 
