@@ -1397,17 +1397,17 @@ public static class BinaryUtil
         // Without a swap the bytes from offset onward are still copied into a fresh array.
         if (isLittleEndian || unit <= 1 || sequence.Length <= 1)
         {
-            byte[] lbuf0 = new byte[sequence.Length - offset];
-            sequence.Slice(offset, sequence.Length - offset).CopyTo(lbuf0);
-            return lbuf0;
+            byte[] copy = new byte[sequence.Length - offset];
+            sequence.Slice(offset, sequence.Length - offset).CopyTo(copy);
+            return copy;
         }
 
-        byte[] lbuf = new byte[sequence.Length - offset];
-        sequence.Slice(offset, sequence.Length - offset).CopyTo(lbuf);
+        byte[] ordered = new byte[sequence.Length - offset];
+        sequence.Slice(offset, sequence.Length - offset).CopyTo(ordered);
         // The copy starts where the value starts, so the span is ordered from 0.
-        lbuf.AsSpan().Ordering(0, unit);
+        ordered.AsSpan().Ordering(0, unit);
         
-        return lbuf;
+        return ordered;
     }
 
     /// <summary>
@@ -1509,7 +1509,7 @@ public static class BinaryUtil
     public static int UpdatePadding(IBufferWriter<byte> buffer, int padding)
     {
         // ゼロバイトだけパディングする機能
-        if (padding <= 0 || padding >= 8) return 0;
+        if (padding <= 0 || padding >= PADDING.Length) return 0;
         
         UpdatePaddingInternal(buffer.GetSpan(padding), padding);
         buffer.Advance(padding);
@@ -1526,7 +1526,7 @@ public static class BinaryUtil
     public static int UpdatePadding(IByteBuffer buffer, int padding)
     {
         // ゼロバイトだけパディングする機能
-        if (padding <= 0 || padding >= 8) return 0;
+        if (padding <= 0 || padding >= PADDING.Length) return 0;
         
         UpdatePaddingInternal(buffer.Array.AsSpan(buffer.WriterIndex, padding), padding);
         buffer.SetWriterIndex(buffer.WriterIndex + padding);
